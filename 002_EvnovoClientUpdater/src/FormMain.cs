@@ -139,7 +139,7 @@ namespace Evnovo.Client.Updater
                     {
                         SetFileName(f.Name);
                         string targetPath = GetPathInStartupFolder(f.Name);
-                        string tmpPath = GetPathInStartupFolder("$tmp_" + f.Name);
+                        string tmpPath = Path.Combine(Path.GetDirectoryName(targetPath), "$tmp_" + Path.GetFileName(targetPath));
                         string directory = GetDirectoryName(f.Name);
                         CreateDirectories(directory);
                         
