@@ -69,7 +69,7 @@ namespace Evnovo.Client.Updater.Tests
 		}
 
 		// Updater.exe ends its own process once it has started the client
-		void RunUpdater(string serverUrl)
+		void RunUpdater()
 		{
 			Process updater = Helpers.StartMono(client, "Updater.exe", "upd_server=" + serverUrl + " -own");
 			bool ended = updater.WaitForExit(60000);
@@ -93,7 +93,7 @@ namespace Evnovo.Client.Updater.Tests
 				+ "File:new.txt " + Hash(publish, "new.txt") + "\r\nFile:changed.txt " + Hash(publish, "changed.txt") + "\r\n"
 				+ "File:same.txt " + Hash(publish, "same.txt") + "\r\nFile:sub/x.txt " + Hash(publish, "sub/x.txt") + "\r\nDelete: old.txt\r\n");
 
-			RunUpdater(serverUrl);
+			RunUpdater();
 
 			Assert.Equal("-x 1 upd_server=" + serverUrl + " -own", Helpers.ReadClientArgs(client, "client.sh"));
 			Assert.Equal("new", File.ReadAllText(Path.Combine(client, "new.txt")));
@@ -111,7 +111,7 @@ namespace Evnovo.Client.Updater.Tests
 			Helpers.WriteClientScript(client, "client.sh");
 			Publish("update.cfg", "Executable:client.sh\nFile:Updater.exe " + Hash(publish, "Updater.exe") + "\n");
 
-			RunUpdater(serverUrl);
+			RunUpdater();
 
 			Assert.Equal("upd_server=" + serverUrl + " -own", Helpers.ReadClientArgs(client, "client.sh"));
 			Assert.Equal(File.ReadAllBytes(Path.Combine(publish, "Updater.exe")), File.ReadAllBytes(Path.Combine(client, "Updater.exe")));
