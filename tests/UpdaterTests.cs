@@ -131,6 +131,21 @@ namespace Evnovo.Client.Updater.Tests
 		}
 
 		[Fact]
+		public void FailedDownloadKeepsTheLocalFileAndStartsNothing()
+		{
+			File.WriteAllText(Path.Combine(client, "update.cfg"), "Executable:client.sh\n");
+			File.WriteAllText(Path.Combine(client, "kept.txt"), "local");
+			Helpers.WriteClientScript(client, "client.sh");
+			Publish("update.cfg", "Executable:client.sh\nFile:kept.txt 0CC175B9C0F1B6A831C399E269772661\n");
+
+			Process updater = Helpers.StartMono(client, "Updater.exe", "upd_server=" + serverUrl);
+			Assert.True(Helpers.WaitFor(() => !File.Exists(Path.Combine(client, "update.cfg"))), "no error path");
+			updater.Kill();
+			Assert.Equal("local", File.ReadAllText(Path.Combine(client, "kept.txt")));
+			Assert.False(File.Exists(Path.Combine(client, "client.sh.args")));
+		}
+
+		[Fact]
 		public void UpdateConfigReadsWhatMakeConfigWrites()
 		{
 			UpdateConfig config = new UpdateConfig("File:my file.dll  ABC\r\n\r\nExecutableArgs: -a b \r\nDelete: old.dll\r\n  \nFile:sub/x.txt DEF");

@@ -26,6 +26,7 @@ namespace Evnovo.Client.Updater
 			Graphics g = this.CreateGraphics();
 			float dx = g.DpiX / 96.0f;
 			float dy = g.DpiY / 96.0f;
+			g.Dispose();
 			Scale(new SizeF(dx, dy));
 		}
 
@@ -82,6 +83,9 @@ namespace Evnovo.Client.Updater
                 UpdateConfig config = new UpdateConfig(client.DownloadString("update.cfg"));
 
                 client.DownloadProgressChanged += cl_DownloadProgressChanged;
+                Exception downloadError = null;
+                AutoResetEvent downloaded = new AutoResetEvent(false);
+                client.DownloadFileCompleted += (sender, e) => { downloadError = e.Error; downloaded.Set(); };
 
                 // Delete files listed for removal
                 for (int i = 0; i < config.FilesToDelete.Count; i++)
@@ -153,6 +157,10 @@ namespace Evnovo.Client.Updater
 
                         while (client.IsBusy)
                             Thread.Sleep(50);
+                        // The result comes with DownloadFileCompleted, after IsBusy has gone false
+                        downloaded.WaitOne();
+                        if (downloadError != null)
+                            throw downloadError;
 
                         if (f.Name.ToLower().Trim() != "updater.exe")
                         {
@@ -173,7 +181,7 @@ namespace Evnovo.Client.Updater
 
                     string updateUpdater = Path.Combine(Application.StartupPath, "UpdateUpdater.exe");
                     if (config.Executable == null)
-                        Process.Start(updateUpdater);
+                        Process.Start(updateUpdater, pid);
                     else
                     {
                         string a = string.Format("\"{0}\" \"{1}\" \"{2}\"", pid, Path.Combine(Application.StartupPath, config.Executable), config.ExecutableArgs + " " + strTmpArguments);
