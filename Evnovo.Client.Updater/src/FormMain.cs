@@ -108,10 +108,10 @@ namespace Evnovo.Client.Updater
 
                 foreach (UpdateFile f in config.Files)
                 {
-                    string _f = GetPathInStartupFolder(f.Name);
-                    if (!File.Exists(_f))
+                    string localPath = GetPathInStartupFolder(f.Name);
+                    if (!File.Exists(localPath))
                         files.Add(f);
-                    else if (f.Hash != Program.GetFileMD5Hash(_f))
+                    else if (f.Hash != Program.GetFileMD5Hash(localPath))
                     {
                         if (f.Name.ToLower().Trim() == "updater.exe")
                             mustReloadUpdater = true;
@@ -125,13 +125,12 @@ namespace Evnovo.Client.Updater
                     string executableFileName = Path.Combine(Application.StartupPath, "Evnovo.Client.exe").ToLower();
                     
                     // Close running Evnovo.Client.exe processes if the user agrees
-                    Process[] p = Process.GetProcesses();
-                    foreach (Process p1 in p)
+                    foreach (Process process in Process.GetProcesses())
                         try
                         {
-                            if (p1.MainModule.FileName.ToLower() == executableFileName &&
+                            if (process.MainModule.FileName.ToLower() == executableFileName &&
                                 MessageBox.Show("Для продолжения обновления требуется закрытие всех запущенных копий Тур1", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
-                                p1.Kill();
+                                process.Kill();
                         }
                         catch
                         { }
@@ -172,7 +171,7 @@ namespace Evnovo.Client.Updater
                     }
                 }
 
-                string strTmpArguments = string.Join(" ", Program.StartupArgs);
+                string startupArguments = string.Join(" ", Program.StartupArgs);
 
                 // Перезапускаем клиент
                 if (mustReloadUpdater)
@@ -184,14 +183,14 @@ namespace Evnovo.Client.Updater
                         Process.Start(updateUpdater, pid);
                     else
                     {
-                        string a = string.Format("\"{0}\" \"{1}\" \"{2}\"", pid, Path.Combine(Application.StartupPath, config.Executable), config.ExecutableArgs + " " + strTmpArguments);
-                        Process.Start(updateUpdater, a);
+                        string arguments = string.Format("\"{0}\" \"{1}\" \"{2}\"", pid, Path.Combine(Application.StartupPath, config.Executable), config.ExecutableArgs + " " + startupArguments);
+                        Process.Start(updateUpdater, arguments);
                     }
                 }
                 else
                 {
                     if (config.Executable != null)
-                        Process.Start(Path.Combine(Application.StartupPath, config.Executable), config.ExecutableArgs + " " + strTmpArguments);
+                        Process.Start(Path.Combine(Application.StartupPath, config.Executable), config.ExecutableArgs + " " + startupArguments);
                 }
 
                 // Закрываем текущее окно
