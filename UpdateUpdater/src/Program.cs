@@ -20,17 +20,17 @@ namespace UpdateUpdater
                     // update still proceeds.
                     try
                     {
-                        Process pr = System.Diagnostics.Process.GetProcessById(pid);
-                        if (pr != null)
+                        Process process = Process.GetProcessById(pid);
+                        if (process != null)
                         {
-                            pr.Kill();
-                            pr.WaitForExit();
+                            process.Kill();
+                            process.WaitForExit();
                         }
                     }
                     catch { }
                     // Exiting can lag before Windows frees the file handles, so a one-second pause
                     // follows the kill.
-                    System.Threading.Thread.Sleep(1000);
+                    Thread.Sleep(1000);
                 }
                 // The killed process may still hold a lock on Updater.exe, so this copy runs only
                 // after the wait and pause above; the file is overwritten in place rather than
@@ -39,18 +39,18 @@ namespace UpdateUpdater
                 File.Delete(Path.Combine(Application.StartupPath, "new_updater.exe"));
                 if (args.Length >= 2)
                 {
-                    string pName = args[1];
+                    string executable = args[1];
                     // Exactly two arguments restart without arguments; only args[2] is passed on,
                     // and anything after it is dropped.
                     if (args.Length == 2)
-                        System.Diagnostics.Process.Start(pName);
+                        Process.Start(executable);
                     else
-                        System.Diagnostics.Process.Start(pName, args[2]);
+                        Process.Start(executable, args[2]);
                 }
             }
             catch (Exception ex)
             {
-                System.Windows.Forms.MessageBox.Show(ex.Message, "UpdateUpdater", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show(ex.Message, "UpdateUpdater", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
         }
     }
