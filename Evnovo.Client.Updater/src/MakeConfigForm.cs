@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using System.IO;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace Evnovo.Client.Updater
@@ -13,7 +12,7 @@ namespace Evnovo.Client.Updater
 
 		private System.ComponentModel.IContainer components;
 
-		private Button button1;
+		private Button btnWriteConfig;
 		private Label lblMainExe;
 		private TextBox txtMainExe;
 		private TextBox txtMainExeArgs;
@@ -32,8 +31,8 @@ namespace Evnovo.Client.Updater
             if (this.excludeFiles == null)
 				this.excludeFiles = new List<string>();
 			else
-				for (int a = 0; a < excludeFiles.Count; a++)
-					this.excludeFiles[a] = this.excludeFiles[a].Trim().ToLower();
+				for (int i = 0; i < excludeFiles.Count; i++)
+					this.excludeFiles[i] = this.excludeFiles[i].Trim().ToLower();
 
 			// Считываем конфиг
 			try
@@ -67,7 +66,7 @@ namespace Evnovo.Client.Updater
 			txtFiles.Lines = files.ToArray();
 		}
 
-		private void button1_Click(object sender, EventArgs e)
+		private void btnWriteConfig_Click(object sender, EventArgs e)
 		{
 			try
 			{
@@ -125,7 +124,7 @@ namespace Evnovo.Client.Updater
 		/// </summary>
 		private void InitializeComponent()
 		{
-			this.button1 = new System.Windows.Forms.Button();
+			this.btnWriteConfig = new System.Windows.Forms.Button();
 			this.lblMainExe = new System.Windows.Forms.Label();
 			this.txtMainExe = new System.Windows.Forms.TextBox();
 			this.txtMainExeArgs = new System.Windows.Forms.TextBox();
@@ -136,15 +135,15 @@ namespace Evnovo.Client.Updater
 			this.lblFilesToDelete = new System.Windows.Forms.Label();
 			this.SuspendLayout();
 			// 
-			// button1
+			// btnWriteConfig
 			// 
-			this.button1.Location = new System.Drawing.Point(459, 365);
-			this.button1.Name = "button1";
-			this.button1.Size = new System.Drawing.Size(75, 23);
-			this.button1.TabIndex = 0;
-			this.button1.Text = "Write config";
-			this.button1.UseVisualStyleBackColor = true;
-			this.button1.Click += new System.EventHandler(this.button1_Click);
+			this.btnWriteConfig.Location = new System.Drawing.Point(459, 365);
+			this.btnWriteConfig.Name = "btnWriteConfig";
+			this.btnWriteConfig.Size = new System.Drawing.Size(75, 23);
+			this.btnWriteConfig.TabIndex = 0;
+			this.btnWriteConfig.Text = "Write config";
+			this.btnWriteConfig.UseVisualStyleBackColor = true;
+			this.btnWriteConfig.Click += new System.EventHandler(this.btnWriteConfig_Click);
 			// 
 			// lblMainExe
 			// 
@@ -233,7 +232,7 @@ namespace Evnovo.Client.Updater
 			this.Controls.Add(this.lblMainExeArgs);
 			this.Controls.Add(this.txtMainExe);
 			this.Controls.Add(this.lblMainExe);
-			this.Controls.Add(this.button1);
+			this.Controls.Add(this.btnWriteConfig);
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
 			this.MaximizeBox = false;
 			this.MinimizeBox = false;
